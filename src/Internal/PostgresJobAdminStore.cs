@@ -14,14 +14,14 @@ internal sealed class PostgresJobAdminStore : IJobAdminStore
     private readonly string _statusTable;
     private readonly bool _clearJobDataOnProcessed;
     /// <summary>
-    /// Only jobs in these states can be put back in the queue. Exception appears here and in the
+    /// Only jobs in these states can be put back in the queue. SystemError appears here and in the
     /// non-final list.
     /// </summary>
-    private static readonly short[] _retryableStatuses = [(short)QueueJobProcessingStatus.RetriesExceeded, (short)QueueJobProcessingStatus.StalledOutOfRetries, (short)QueueJobProcessingStatus.Exception, (short)QueueJobProcessingStatus.Expired];
+    private static readonly short[] _retryableStatuses = [(short)QueueJobProcessingStatus.AttemptLimitExceeded, (short)QueueJobProcessingStatus.SystemError];
     /// <summary>
     /// Jobs in these states are counted in the summary however old they are.
     /// </summary>
-    private static readonly short[] _nonFinalStatuses = [(short)QueueJobProcessingStatus.Created, (short)QueueJobProcessingStatus.Waiting, (short)QueueJobProcessingStatus.Processing, (short)QueueJobProcessingStatus.Stalled, (short)QueueJobProcessingStatus.Exception, (short)QueueJobProcessingStatus.Held];
+    private static readonly short[] _nonFinalStatuses = [(short)QueueJobProcessingStatus.New, (short)QueueJobProcessingStatus.Pending, (short)QueueJobProcessingStatus.InProgress, (short)QueueJobProcessingStatus.Interrupted, (short)QueueJobProcessingStatus.SystemError];
     /// <summary>
     /// ReadItem reads these 13 columns by ordinal 0 to 12. GetAsync appends its extra columns from
     /// ordinal 13. Keep all three in step.
@@ -162,7 +162,7 @@ internal sealed class PostgresJobAdminStore : IJobAdminStore
             """, connection, transaction))
         {
             update.Parameters.AddWithValue("id", jobId);
-            update.Parameters.AddWithValue("created", (short)QueueJobProcessingStatus.Created);
+            update.Parameters.AddWithValue("created", (short)QueueJobProcessingStatus.New);
             update.Parameters.AddWithValue("retryable", _retryableStatuses);
             // No row was updated, so the job is either absent or not retryable. Returning here
             // leaves the transaction uncommitted, and disposal rolls it back.
@@ -177,7 +177,7 @@ internal sealed class PostgresJobAdminStore : IJobAdminStore
         await using (var status = new NpgsqlCommand($"UPDATE {_statusTable} SET status = :queued, stage = NULL, progress = NULL, error_message = NULL, updated_at = NOW() WHERE id = :id", connection, transaction))
         {
             status.Parameters.AddWithValue("id", jobId);
-            status.Parameters.AddWithValue("queued", (short)QueueJobStatusCode.Queued);
+            status.Parameters.AddWithValue("queued", (short)JobStatus.Queued);
             await status.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }
         await transaction.CommitAsync(ct).ConfigureAwait(false);
