@@ -42,7 +42,8 @@ public sealed class JobStatusStoreTests : QueueTest
 
         var status = await Statuses.GetAsync(failed);
         Assert.Equal((JobStatus.Failed, null, 2000), (status!.Status, status.Stage, status.ErrorMessage!.Length));
-        Assert.Equal((JobStatus.Cancelled, null), ((await Statuses.GetAsync(cancelled))!.Status, (await Statuses.GetAsync(cancelled))!.ErrorMessage));
+        var cancelledStatus = await Statuses.GetAsync(cancelled);
+        Assert.Equal((JobStatus.Cancelled, null), (cancelledStatus!.Status, cancelledStatus.ErrorMessage));
     }
 
     [Fact]
