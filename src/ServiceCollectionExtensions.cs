@@ -18,6 +18,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton(_ => new QueueDataSource(NpgsqlDataSource.Create(options.ConnectionString)));
         services.AddSingleton<IQueueDataSourceProvider, SingleQueueDataSourceProvider>();
         services.AddSingleton<QueueMigrator>();
+        services.AddSingleton<IQueueMigrator>(sp => sp.GetRequiredService<QueueMigrator>());
         services.AddHostedService<QueueMigratorHostedService>();
         // Scoped: each instance holds its own processing transaction.
         services.AddScoped<IQueueJobStore, PostgresQueueJobStore>();

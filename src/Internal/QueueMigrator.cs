@@ -17,7 +17,7 @@ namespace Elladex.Queue.Postgres.Internal;
 internal sealed class QueueMigrator(
     PostgresQueueOptions options,
     ILogger<QueueMigrator> logger
-)
+) : IQueueMigrator
 {
     private const string ResourcePrefix = "Elladex.Queue.Postgres.Migrations.";
 
@@ -34,7 +34,23 @@ internal sealed class QueueMigrator(
         // one connection.
         await using var connection = new NpgsqlConnection(options.ConnectionString);
         await connection.OpenAsync(ct).ConfigureAwait(false);
+        await MigrateAsync(connection, placementId: null, ct).ConfigureAwait(false);
+    }
 
+    /// <summary>
+    /// Applies the same migrations to a placement's own database, on a connection from its data source.
+    /// </summary>
+    public async Task MigratePlacementAsync(
+        string placementId,
+        NpgsqlDataSource dataSource,
+        CancellationToken ct = default)
+    {
+        await using var connection = await dataSource.OpenConnectionAsync(ct).ConfigureAwait(false);
+        await MigrateAsync(connection, placementId, ct).ConfigureAwait(false);
+    }
+
+    private async Task MigrateAsync(NpgsqlConnection connection, string? placementId, CancellationToken ct)
+    {
         // The version table must exist before it is read, or the first run would fail on the
         // SELECT.
         await EnsureVersionsTableAsync(connection, ct).ConfigureAwait(false);
@@ -54,7 +70,10 @@ internal sealed class QueueMigrator(
         foreach (var (version, resource) in pending)
         {
             await ApplyMigrationAsync(connection, version, resource, ct).ConfigureAwait(false);
-            logger.LogInformation("Queue миграция применена: {Version}", version);
+            if (placementId is null)
+                logger.LogInformation("Queue миграция применена: {Version}", version);
+            else
+                logger.LogInformation("Queue миграция применена: {Version} (placement {PlacementId})", version, placementId);
         }
     }
 
