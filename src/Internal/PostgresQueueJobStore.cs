@@ -366,10 +366,10 @@ internal sealed class PostgresQueueJobStore : IQueueJobStore, IDisposable, IAsyn
     }
 
     /// <summary>
-    /// The TimeSpan is formatted as days.hh:mm:ss and cast to interval in SQL; 36 hours becomes
-    /// "1.12:00:00".
+    /// The TimeSpan is formatted as "days hh:mm:ss" and cast to interval in SQL; 36 hours becomes
+    /// "1 12:00:00".
     /// </summary>
-    private static string ToInterval(TimeSpan value) => value.ToString(@"d\.hh\:mm\:ss");
+    private static string ToInterval(TimeSpan value) => value.ToString(@"d\ hh\:mm\:ss");
 
     private static string Truncate(string value, int maxLength)
         => value.Length > maxLength ? value.Substring(0, maxLength) : value;

@@ -121,11 +121,11 @@ public sealed class QueueJobStoreTests : QueueTest
         await Jobs.AddRangeAsync([outdated, recent, waiting]);
         await Jobs.SetProcessedStatusAsync(outdated.Id);
         await Jobs.SetProcessedStatusAsync(recent.Id);
-        await AgeAsync(Options.Table, "created_at", outdated.Id, TimeSpan.FromDays(3));
-        await AgeAsync(Options.Table, "created_at", recent.Id, TimeSpan.FromDays(1));
-        await AgeAsync(Options.Table, "created_at", waiting.Id, TimeSpan.FromDays(3));
+        await AgeAsync(Options.Table, "created_at", outdated.Id, TimeSpan.FromHours(40));
+        await AgeAsync(Options.Table, "created_at", recent.Id, TimeSpan.FromHours(30));
+        await AgeAsync(Options.Table, "created_at", waiting.Id, TimeSpan.FromHours(40));
 
-        var ttl = TimeSpan.FromDays(2);
+        var ttl = TimeSpan.FromHours(36);
         await Jobs.CleanOutdatedAsync(new QueueRetentionPolicy(ttl, ttl, ttl));
 
         Assert.Null(await Jobs.GetAsync(outdated.Id));
