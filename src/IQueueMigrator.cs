@@ -1,8 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Extensions.Logging;
 using Npgsql;
-using Elladex.Queue.Postgres.Internal;
 
 namespace Elladex.Queue.Postgres;
 

@@ -1,14 +1,6 @@
 using System;
-using System.Collections.Generic;
-using System.Text.Json;
 using System.Threading.Tasks;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
-using NpgsqlTypes;
-using Elladex.Queue;
 
 namespace Elladex.Queue.Postgres.Internal;
 

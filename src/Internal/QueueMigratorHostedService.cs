@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
-using Elladex.Queue;
 
 namespace Elladex.Queue.Postgres.Internal;
 
