@@ -2,14 +2,14 @@ using Npgsql;
 
 namespace Elladex.Queue.Postgres.Internal;
 
-/// <summary>Resolve the current data‑source from explicit configuration.</summary>
+/// <summary>Resolve the current data source from explicit configuration.</summary>
 internal sealed class SingleQueueDataSourceProvider : IQueueDataSourceProvider
 {
-    private readonly QueueDataSource _res;
+    private readonly QueueDataSource _dataSource;
 
     public SingleQueueDataSourceProvider(QueueDataSource dataSource)
     {
-        _res = dataSource;
+        _dataSource = dataSource;
     }
 
     /// <summary>
@@ -17,6 +17,6 @@ internal sealed class SingleQueueDataSourceProvider : IQueueDataSourceProvider
     /// </summary>
     public NpgsqlDataSource ResolveCurrent()
     {
-        return _res.DataSource;
+        return _dataSource.DataSource;
     }
 }
