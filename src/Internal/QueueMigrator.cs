@@ -152,10 +152,10 @@ internal sealed class QueueMigrator(
                 VALUES (:version)
                 ON CONFLICT DO NOTHING
                 """;
-            await using (var migrationCmd = new NpgsqlCommand(registerSql, connection, transaction))
+            await using (var registerCmd = new NpgsqlCommand(registerSql, connection, transaction))
             {
-                migrationCmd.Parameters.AddWithValue("version", version);
-                await migrationCmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+                registerCmd.Parameters.AddWithValue("version", version);
+                await registerCmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
             }
 
             await transaction.CommitAsync(ct).ConfigureAwait(false);
